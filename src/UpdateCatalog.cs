@@ -51,7 +51,7 @@ internal static class UpdateCatalog
             Timeout = TimeSpan.FromSeconds(8),
             MaxResponseContentBufferSize = 65536
         };
-        using var response = await client.GetAsync(CatalogUrl).ConfigureAwait(false);
+        using var response = await client.GetAsync(UpdateContext.Address(CatalogUrl)).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
         return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
     }
