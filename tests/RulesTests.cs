@@ -1,4 +1,6 @@
 using System.Drawing.Imaging;
+using System.Net;
+using System.Text;
 using Syrivan.Windows;
 using Xunit;
 
@@ -46,5 +48,40 @@ public class RulesTests
         Assert.False(FrameLimits.HasAllowedJpegDimensions(jpeg, 48, 64));
         Assert.False(FrameLimits.HasAllowedJpegDimensions(Jpeg(3841, 8), 3841, 8));
         Assert.False(FrameLimits.HasAllowedJpegDimensions([1, 2, 3, 4, 5, 6, 7, 8, 9, 10], 64, 48));
+    }
+
+    [Fact]
+    public async Task ElevationBranchesAndReadyNonce()
+    {
+        var closed = false;
+        Assert.Equal(ElevationResult.AlreadyElevated, await ElevationRestart.Request(true, true, () => true, () => Task.FromResult(true), () => closed = true));
+        Assert.Equal(ElevationResult.Declined, await ElevationRestart.Request(false, true, () => false, () => Task.FromResult(true), () => closed = true));
+        Assert.Equal(ElevationResult.Cancelled, await ElevationRestart.Request(false, false, () => true, () => throw new System.ComponentModel.Win32Exception(1223), () => closed = true));
+        Assert.False(closed);
+        Assert.Equal(ElevationResult.Restarting, await ElevationRestart.Request(false, true, () => true, () => Task.FromResult(true), () => closed = true));
+        Assert.True(closed);
+
+        var nonce = new string('b', 64);
+        foreach (var (answer, valid) in new[] { (nonce, true), (new string('c', 64), false) })
+        {
+            using var listener = new Syrivan.Windows.TcpListener(IPAddress.Loopback, 0);
+            listener.Start(1);
+            using var child = new System.Net.Sockets.TcpClient();
+            await child.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            await child.GetStream().WriteAsync(Encoding.ASCII.GetBytes(answer), 0, 64);
+            var ready = ElevationRestart.WaitForReady(listener, nonce, new CancellationTokenSource(5000).Token);
+            if (valid) await ready; else await Assert.ThrowsAsync<InvalidDataException>(() => ready);
+        }
+    }
+
+    [Fact]
+    public void UniquePathNumbersTakenNames()
+    {
+        var folder = Pump.Folder();
+        Assert.Equal(Path.Combine(folder, "a.txt"), ReceiveDestination.UniquePath(folder, "a.txt"));
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "");
+        Directory.CreateDirectory(Path.Combine(folder, "a (1).txt"));
+        Assert.Equal(Path.Combine(folder, "a (2).txt"), ReceiveDestination.UniquePath(folder, "a.txt"));
+        Assert.Throws<IOException>(() => ReceiveDestination.UniquePath(folder, "../a.txt"));
     }
 }
