@@ -22,12 +22,9 @@ case "$command" in
     sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' "$log" |
       { read -r total errors failed skipped && echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"; }
     exit $status ;;
-  desktop)
-    Xvfb "${DISPLAY:-:99}" -screen 0 1280x800x24 & sleep 1
-    DISPLAY="${DISPLAY:-:99}" openbox & sleep 1 ;;
   client) exec mono src/bin/Debug/net48/remote.exe "$@" ;;
   support) exec mono support/bin/Debug/net48/suporte.exe "$@" ;;
   relay) exec dotnet stubs/relay/bin/Debug/net10.0/relay.dll "${@:-${BRIVINIA_SERVER##*:}}" ;;
   updates) exec dotnet stubs/updates/bin/Debug/net10.0/updates.dll "$@" ;;
-  *) echo "usage: ./run.sh install|build|test|desktop|client|support|relay [port]|updates PORT FILE..." >&2; exit 2 ;;
+  *) echo "usage: ./run.sh install|build|test|client|support|relay [port]|updates PORT FILE..." >&2; exit 2 ;;
 esac
