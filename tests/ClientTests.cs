@@ -8,14 +8,13 @@ namespace Syrivan.Tests;
 public class ClientTests
 {
     private readonly List<Message> sent = [];
-    private readonly MainForm client;
+    private MainForm client = null!;
 
     public ClientTests()
     {
         // The password file goes to a folder of this test's own.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Pump.Folder());
-        client = new MainForm("CLIENT", false) { Confirm = _ => true };
-        client.Send = m => { sent.Add(m); return Task.CompletedTask; };
+        Pump.OnUi(() => client = new MainForm("CLIENT", false) { Confirm = _ => true, Send = m => { sent.Add(m); return Task.CompletedTask; } });
     }
 
     private Message Start()
@@ -26,16 +25,16 @@ public class ClientTests
     }
 
     [Fact]
-    public void ClipboardIsSetAndReportedWithItsHash()
+    public void ClipboardIsSetAndReportedWithItsHash() => Pump.OnUi(() =>
     {
         Start();
         client.Receive(new Message("clipboard", SessionId: "s1", Text: "olá, técnico"));
         Assert.Equal("olá, técnico", Clipboard.GetText());
         Assert.Contains(sent, m => m.Type == "report" && m.Text == "CLIPBOARD_READY:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("olá, técnico"))));
-    }
+    });
 
     [Fact]
-    public void PointerMapsToTheScreenAndStaleLayoutIsIgnored()
+    public void PointerMapsToTheScreenAndStaleLayoutIsIgnored() => Pump.OnUi(() =>
     {
         var desktop = Start();
         var screen = SystemInformation.VirtualScreen;
@@ -45,10 +44,10 @@ public class ClientTests
         client.Receive(new Message("pointer", SessionId: "s1", X: 0.1, Y: 0.1, Action: "move", Monitor: "all", DesktopVersion: "antiga"));
         Pump.Until(() => false, 300);
         Assert.Equal(new Point(screen.X + screen.Width / 2, screen.Y + screen.Height / 4), Cursor.Position);
-    }
+    });
 
     [Fact]
-    public void SupportAnswersTheChallengeWithAProofTheClientAccepts()
+    public void SupportAnswersTheChallengeWithAProofTheClientAccepts() => Pump.OnUi(() =>
     {
         client.SavePassword("senha-correta-123456");
         var support = new MainForm("SUPPORT", false);
@@ -62,5 +61,5 @@ public class ClientTests
             Assert.Equal(accepted, sent.Any(m => m.Type == "session_start"));
             Assert.Equal(!accepted, sent.Any(m => m.Type == "end" && m.Result == "Senha incorreta"));
         }
-    }
+    });
 }

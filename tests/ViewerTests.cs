@@ -21,7 +21,7 @@ public class ViewerTests
     }
 
     [Fact]
-    public void FileSentArrivesWholeInTheAllowedFolder()
+    public void FileSentArrivesWholeInTheAllowedFolder() => Pump.OnUi(() =>
     {
         var (sender, reports, fromClient, folder) = Pair();
         var file = Path.Combine(Pump.Folder(), "relatório.bin");
@@ -33,10 +33,10 @@ public class ViewerTests
         Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(folder, "relatório.bin")));
         Assert.Contains(fromClient, m => m.Type == "file_received" && m.Result == "OK");
         Assert.False(sender.Active);
-    }
+    });
 
     [Fact]
-    public void DigestMismatchEndsInCancelAndLeavesNoFile()
+    public void DigestMismatchEndsInCancelAndLeavesNoFile() => Pump.OnUi(() =>
     {
         var file = Path.Combine(Pump.Folder(), "a.txt");
         File.WriteAllText(file, "conteúdo original");
@@ -46,21 +46,21 @@ public class ViewerTests
         Assert.True(Pump.Until(() => fromClient.Any(m => m.Type == "file_cancel")), string.Join(" | ", reports));
         Assert.Empty(Directory.GetFileSystemEntries(folder));
         Assert.False(sender.Active);
-    }
+    });
 
     private static string? StateText(Control control) =>
         control.Controls.Cast<Control>().Select(c => c is Label ? c.Text : StateText(c)).FirstOrDefault(t => t?.StartsWith("Quadro") == true);
 
     [Fact]
-    public void FrameWhoseJpegDiffersFromClaimIsDiscarded()
+    public void FrameWhoseJpegDiffersFromClaimIsDiscarded() => Pump.OnUi(() =>
     {
         using var viewer = new RemoteSessionForm("s1", "123456789", _ => Task.CompletedTask);
         viewer.ShowFrame(new Message("frame", Data: Convert.ToBase64String(RulesTests.Jpeg(64, 48)), Width: 640, Height: 480));
         Assert.Equal("Quadro inválido descartado.", StateText(viewer));
-    }
+    });
 
     [Fact]
-    public void CtrlVSendsClipboardAndPastesOnlyAfterMatchingReady()
+    public void CtrlVSendsClipboardAndPastesOnlyAfterMatchingReady() => Pump.OnUi(() =>
     {
         var sent = new List<Message>();
         using var viewer = new RemoteSessionForm("s1", "123456789", m => { lock (sent) sent.Add(m); return Task.CompletedTask; }, () => true, () => "texto local");
@@ -74,5 +74,5 @@ public class ViewerTests
         Assert.False(PressedV());
         viewer.Report("CLIPBOARD_READY:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("texto local"))));
         Assert.True(Pump.Until(PressedV));
-    }
+    });
 }
