@@ -83,7 +83,11 @@ internal sealed partial class RemoteSessionForm : Form
     private void AddShortcut(string label, params Keys[] keys)
     {
         var button = new Button { Text = label, AutoSize = true };
-        button.Click += async (_, _) => await SendShortcut(keys.Select(k => (int)k).ToArray());
+        button.Click += async (_, _) =>
+        {
+            try { await SendShortcut(keys.Select(k => (int)k).ToArray()); }
+            catch (IOException) { Report("Não foi possível enviar o atalho. Reconecte o atendimento."); }
+        };
         secondary.Controls.Add(button);
     }
 
@@ -127,6 +131,7 @@ internal sealed partial class RemoteSessionForm : Form
         {
             try { await SendShortcut(RemoteInteraction.ParseShortcut(textBox.Text)); }
             catch (ArgumentException ex) { Report(ex.Message); }
+            catch (IOException) { Report("Não foi possível enviar o atalho. Reconecte o atendimento."); }
         }
     }
 
@@ -413,6 +418,7 @@ internal sealed partial class RemoteSessionForm : Form
             await send(new Message("clipboard", SessionId: sessionId, Text: text)); Report("Enviando texto ao cliente…");
         }
         catch (ExternalException) { Report("A área de transferência está ocupada. Tente novamente."); }
+        catch (IOException) { Report("Não foi possível enviar o texto. Reconecte o atendimento."); }
     }
     private async void SendFileClicked(object? c, EventArgs e) => await transfer.Start(this);
     private async void CancelTransferClicked(object? c, EventArgs e) => await transfer.Cancel();

@@ -48,8 +48,8 @@ public class ViewerTests
         Assert.False(sender.Active);
     });
 
-    private static string? StateText(Control control) =>
-        control.Controls.Cast<Control>().Select(c => c is Label ? c.Text : StateText(c)).FirstOrDefault(t => t?.StartsWith("Quadro") == true);
+    private static string? StateText(Control control, string start = "Quadro") =>
+        control.Controls.Cast<Control>().Select(c => c is Label ? c.Text : StateText(c, start)).FirstOrDefault(t => t?.StartsWith(start) == true);
 
     [Fact]
     public void FrameWhoseJpegDiffersFromClaimIsDiscarded() => Pump.OnUi(() =>
@@ -74,5 +74,15 @@ public class ViewerTests
         Assert.False(PressedV());
         viewer.Report("CLIPBOARD_READY:" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("texto local"))));
         Assert.True(Pump.Until(PressedV));
+    });
+
+    [Fact]
+    public void ShortcutWhoseSendFailsIsReported() => Pump.OnUi(() =>
+    {
+        using var viewer = new RemoteSessionForm("s1", "123456789", _ => Task.FromException(new IOException("Sem conexão com o servidor.")));
+        viewer.Show();
+        Control Find(Control c) => c.Controls.Cast<Control>().Select(x => x.Text == "Win+R" ? x : Find(x)).FirstOrDefault(x => x is not null)!;
+        ((Button)Find(viewer)).PerformClick();
+        Assert.True(Pump.Until(() => StateText(viewer, "Não foi possível") is not null));
     });
 }
