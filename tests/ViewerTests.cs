@@ -83,6 +83,6 @@ public class ViewerTests
         viewer.Show();
         Control Find(Control c) => c.Controls.Cast<Control>().Select(x => x.Text == "Win+R" ? x : Find(x)).FirstOrDefault(x => x is not null)!;
         ((Button)Find(viewer)).PerformClick();
-        Assert.True(Pump.Until(() => StateText(viewer, "Não foi possível") is not null));
+        Assert.True(Pump.Until(() => StateText(viewer, "Não foi possível enviar o atalho") is not null));
     });
 }
