@@ -64,8 +64,8 @@ internal sealed class FocusedKeyboard : IDisposable
             // matching key-up messages.
             var down = message is 0x100 or 0x104;
             var up = message is 0x101 or 0x105;
-            // Keys 0x7A and 0x1B always pass through to the local desktop.
-            if (!injected && (down || up) && input.Key is not (0x7A or 0x1B))
+            // F11 and Escape always pass through to the local desktop.
+            if (!injected && (down || up) && input.Key is not ((uint)Keys.F11 or (uint)Keys.Escape))
             {
                 if (active())
                 {

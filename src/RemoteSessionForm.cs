@@ -331,16 +331,15 @@ internal sealed partial class RemoteSessionForm : Form
     private void ForwardKey(int key, bool released)
     {
         if (!CanDispatch) return;
-        // Left Ctrl (0xa2), right Ctrl (0xa3) or generic Ctrl held before this key is applied, so
-        // Ctrl+V is intercepted and turned into a local-text paste rather than forwarded as plain
-        // keys.
-        var cancel = localKeys.Contains(0xa2) || localKeys.Contains(0xa3) || localKeys.Contains((int)Keys.ControlKey);
+        // Left, right or generic Ctrl held before this key is applied, so Ctrl+V is intercepted and
+        // turned into a local-text paste rather than forwarded as plain keys.
+        var cancel = localKeys.Contains((int)Keys.LControlKey) || localKeys.Contains((int)Keys.RControlKey) || localKeys.Contains((int)Keys.ControlKey);
         var repeated = !released && localKeys.Contains(key);
         if (released) localKeys.Remove(key);
         else localKeys.Add(key);
         // Alt, left and right Windows and left and right Alt count as extra modifiers; with any of
         // them held, Ctrl+V is forwarded unchanged instead of pasting.
-        var alt = localKeys.Any(k => k is 0x12 or 0x5b or 0x5c or 0xa4 or 0xa5);
+        var alt = localKeys.Any(k => k is (int)Keys.Menu or (int)Keys.LWin or (int)Keys.RWin or (int)Keys.LMenu or (int)Keys.RMenu);
         if (key == (int)Keys.V && cancel && !alt)
         {
             // Only the first press triggers a paste; auto-repeat downs and the release are
@@ -382,7 +381,7 @@ internal sealed partial class RemoteSessionForm : Form
             await new UiThread(this);
             // SendShortcut released Ctrl, but the technician may still be holding modifiers;
             // pressing them down again keeps the remote key state matching the local keyboard.
-            var heldModifiers = localKeys.Where(k => k is >= 0xa0 and <= 0xa5 or (int)Keys.ShiftKey or (int)Keys.ControlKey or (int)Keys.Menu).ToArray();
+            var heldModifiers = localKeys.Where(k => k is >= (int)Keys.LShiftKey and <= (int)Keys.RMenu or (int)Keys.ShiftKey or (int)Keys.ControlKey or (int)Keys.Menu).ToArray();
             foreach (var key in heldModifiers)
                 await send(new Message("key", SessionId: sessionId, Action: "down", KeyCode: key));
         }
