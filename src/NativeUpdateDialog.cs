@@ -63,19 +63,19 @@ internal sealed class NativeUpdateDialog : Form
         var kind = role == "CLIENT" && !installed && mode.SelectedIndex == 0 ? "portable" : "installer";
         try
         {
-            var progress = new Progress<(long done, long total)>(p =>
+            var downloadProgress = new Progress<(long done, long total)>(p =>
             {
                 if (IsDisposed) return;
                 // The bar runs from 0 to 1000 for tenths of a percent. For example, 5 of 20 MB
                 // gives 250. The clamp guards against done overshooting total.
-                this.progress.Value = (int)Math.Clamp(p.done * 1000 / p.total, 0, 1000);
+                progress.Value = (int)Math.Clamp(p.done * 1000 / p.total, 0, 1000);
                 description.Text = $"Baixando e conferindo: {p.done / 1048576.0:N1} de {p.total / 1048576.0:N1} MB";
             });
-            Prepared = await NativeUpdateEngine.Prepare(role, kind, progress, cancellation.Token);
+            Prepared = await NativeUpdateEngine.Prepare(role, kind, downloadProgress, cancellation.Token);
             description.Text = kind == "portable"
                 ? "Download verificado. O arquivo portátil será substituído; a cópia anterior só será removida após a nova versão abrir."
                 : "Download verificado. O instalador atualizará este usuário, encerrará esta versão e abrirá a nova. O Windows ainda pode pedir confirmação.";
-            action.Text = "Atualizar e reiniciar"; this.progress.Value = 1000;
+            action.Text = "Atualizar e reiniciar"; progress.Value = 1000;
         }
         catch (OperationCanceledException) { DialogResult = DialogResult.Cancel; }
         catch (Exception ex) when (ex is not OutOfMemoryException) { description.Text = "Download não concluído: " + ex.Message; action.Text = "Tentar novamente"; }

@@ -124,9 +124,9 @@ internal sealed partial class RemoteSessionForm : Form
         });
         var textBox = new TextBox { Text = "Ctrl+Shift+Esc", Bounds = new(20, 54, 460, 30) };
         dialog.Controls.Add(textBox);
-        var send = new Button { Text = "Enviar", DialogResult = DialogResult.OK, Bounds = new(250, 110, 230, 40) };
-        dialog.Controls.Add(send);
-        dialog.AcceptButton = send;
+        var sendButton = new Button { Text = "Enviar", DialogResult = DialogResult.OK, Bounds = new(250, 110, 230, 40) };
+        dialog.Controls.Add(sendButton);
+        dialog.AcceptButton = sendButton;
         if (dialog.ShowDialog(this) == DialogResult.OK)
         {
             try { await SendShortcut(RemoteInteraction.ParseShortcut(textBox.Text)); }
@@ -280,7 +280,7 @@ internal sealed partial class RemoteSessionForm : Form
         _ = send(new Message("pointer", SessionId: sessionId, X: x, Y: y, Action: action, Button: button, Delta: delta,
             Monitor: frameMonitor, DesktopVersion: frameVersion));
     }
-    private static string? Button(MouseButtons button) => button switch
+    private static string? ButtonName(MouseButtons button) => button switch
     {
         MouseButtons.Left => "left",
         MouseButtons.Right => "right",
@@ -333,14 +333,14 @@ internal sealed partial class RemoteSessionForm : Form
         if (!CanDispatch) return;
         // Left, right or generic Ctrl held before this key is applied, so Ctrl+V is intercepted and
         // turned into a local-text paste rather than forwarded as plain keys.
-        var cancel = localKeys.Contains((int)Keys.LControlKey) || localKeys.Contains((int)Keys.RControlKey) || localKeys.Contains((int)Keys.ControlKey);
+        var controlHeld = localKeys.Contains((int)Keys.LControlKey) || localKeys.Contains((int)Keys.RControlKey) || localKeys.Contains((int)Keys.ControlKey);
         var repeated = !released && localKeys.Contains(key);
         if (released) localKeys.Remove(key);
         else localKeys.Add(key);
         // Alt, left and right Windows and left and right Alt count as extra modifiers; with any of
         // them held, Ctrl+V is forwarded unchanged instead of pasting.
-        var alt = localKeys.Any(k => k is (int)Keys.Menu or (int)Keys.LWin or (int)Keys.RWin or (int)Keys.LMenu or (int)Keys.RMenu);
-        if (key == (int)Keys.V && cancel && !alt)
+        var otherModifierHeld = localKeys.Any(k => k is (int)Keys.Menu or (int)Keys.LWin or (int)Keys.RWin or (int)Keys.LMenu or (int)Keys.RMenu);
+        if (key == (int)Keys.V && controlHeld && !otherModifierHeld)
         {
             // Only the first press triggers a paste; auto-repeat downs and the release are
             // swallowed so the remote side never sees a bare V.
@@ -425,8 +425,8 @@ internal sealed partial class RemoteSessionForm : Form
     private void MonitorChanged(object? c, EventArgs e) { if (updatingMonitors) return; selectedMonitor = monitorPicker.SelectedItem is MonitorChoice s ? s.Id : "all"; ScheduleDisplaySize(); }
     private void ViewportResized(object? c, EventArgs e) => ScheduleDisplaySize();
     private void ScreenMouseMoved(object? c, MouseEventArgs e) => Pointer("move", e.Location, null, null);
-    private void ScreenMouseDown(object? c, MouseEventArgs e) { screen.Focus(); Pointer("down", e.Location, Button(e.Button), null); }
-    private void ScreenMouseUp(object? c, MouseEventArgs e) => Pointer("up", e.Location, Button(e.Button), null);
+    private void ScreenMouseDown(object? c, MouseEventArgs e) { screen.Focus(); Pointer("down", e.Location, ButtonName(e.Button), null); }
+    private void ScreenMouseUp(object? c, MouseEventArgs e) => Pointer("up", e.Location, ButtonName(e.Button), null);
     private void ScreenMouseWheel(object? c, MouseEventArgs e) => Pointer("wheel", e.Location, null, e.Delta);
     private void ViewerDeactivated(object? c, EventArgs e) => ReleaseViewerInput();
     private void ScreenFocusLost(object? c, EventArgs e) => ReleaseViewerInput();
